@@ -136,17 +136,17 @@ public static class BrokerCatalog
         BrokerSaveDiagnostics.Install();
 
         broker.RegisterCapability(new CapabilityDefinition<ColonyNetWorth>(
-            CapabilityId: Capabilities.ColonyNetWorth,
-            DefaultMode: ResolutionMode.Exclusive,
-            DefaultResolver: _ => new ColonyNetWorth(0L, 0),
-            ContractValidator: w => w is not null && w.Total >= 0,
-            Unit: "credits", Scorer: w => w is null ? 0.0 : w.Total));
+            id: Capabilities.ColonyNetWorth,
+            mode: ResolutionMode.Exclusive,
+            defaultProvider: _ => new ColonyNetWorth(0L, 0),
+            validate: w => w is not null && w.Total >= 0,
+            unit: "credits", scalarSelector: w => w is null ? 0.0 : w.Total));
 
         broker.RegisterCapability(new CapabilityDefinition<FactionStanding>(
-            CapabilityId: Capabilities.FactionStanding,
-            DefaultMode: ResolutionMode.Exclusive,
-            DefaultResolver: _ => new FactionStanding(),
-            ContractValidator: s => s is not null));
+            id: Capabilities.FactionStanding,
+            mode: ResolutionMode.Exclusive,
+            defaultProvider: _ => new FactionStanding(),
+            validate: s => s is not null));
 
         // Positional arguments. In Aggregate mode the payloads' Levels are summed, and a null
         // payload counts as 0; for example, contributions 0.2 and 0.5 give 0.7.
@@ -162,16 +162,16 @@ public static class BrokerCatalog
             0.0, null));
 
         broker.RegisterCapability(new CapabilityDefinition<WorldLocations>(
-            CapabilityId: Capabilities.WorldLocations,
-            DefaultMode: ResolutionMode.Exclusive,
-            DefaultResolver: _ => new WorldLocations(),            // no-world-loaded fallback
-            ContractValidator: l => l is not null));
+            id: Capabilities.WorldLocations,
+            mode: ResolutionMode.Exclusive,
+            defaultProvider: _ => new WorldLocations(),            // no-world-loaded fallback
+            validate: l => l is not null));
 
         broker.RegisterCapability(new CapabilityDefinition<PrisonerRoster>(
-            CapabilityId: Capabilities.PrisonerRoster,
-            DefaultMode: ResolutionMode.Exclusive,
-            DefaultResolver: _ => new PrisonerRoster(),
-            ContractValidator: r => r is not null));
+            id: Capabilities.PrisonerRoster,
+            mode: ResolutionMode.Exclusive,
+            defaultProvider: _ => new PrisonerRoster(),
+            validate: r => r is not null));
 
         broker.RegisterCapability(new CapabilityDefinition<LocusState>(
             Capabilities.LocusState,

@@ -27,7 +27,7 @@ public sealed class ResolutionSnapshot
             broker.TryGetCapabilityInfo(id, out var mode, out var unit);
             var view = new CapabilityView { Id = id, Mode = mode, Unit = unit };
             var providers = broker.DescribeProviders(id).ToList();
-            if (mode == ResolutionMode.Ladder)
+            if (mode == ResolutionMode.Exclusive)
             {
                 // Effective priority ranks; link order is a last-resort tiebreak.
                 providers.Sort((a, b) =>
@@ -73,7 +73,7 @@ public sealed class ResolutionSnapshot
             // empty provider list as well as one where every provider is disabled or broken.
             view.DefaultOnly = !view.Chain.Any(r => r.State == ProviderResolutionState.Active);
 
-            // Winner: for Ladder, the answer sticks; for Aggregate, "composed".
+            // Winner: for Exclusive, the answer sticks; for Aggregate, "composed".
             if (broker.TryGetResolution(id, out var winnerId, out var byProvider))
             {
                 view.Winner = winnerId;
@@ -85,7 +85,7 @@ public sealed class ResolutionSnapshot
                 var active = view.Chain.FirstOrDefault(r => r.State == ProviderResolutionState.Active);
                 // Without a recorded resolution the winner is predicted: the loader default when
                 // nothing is Active, "composed" for Aggregate, and otherwise the top Active
-                // provider in the Ladder.
+                // provider in the Exclusive chain.
                 view.Winner = view.DefaultOnly || active == null
                     ? "renrimex.loader"
                     : mode == ResolutionMode.Aggregate ? "composed" : active.ModId;
@@ -129,13 +129,13 @@ public sealed class ResolutionSnapshot
             sb.AppendLine(cap.Mode == ResolutionMode.Aggregate ? "  contributions (all composed):" : "  resolution chain (top wins):");
             foreach (var r in cap.Chain)
             {
-                // ✔ marks an Active Aggregate contributor and ▣ the Ladder winner; the others mark
+                // ✔ marks an Active Aggregate contributor and ▣ the Exclusive winner; the others mark
                 // broken, user-disabled and dormant rows.
                 var mark = r.State == ProviderResolutionState.Active
                     ? (cap.Mode == ResolutionMode.Aggregate ? "  ✔ " : "  ▣ ")
                     : r.State == ProviderResolutionState.CircuitBroken ? "  ✖ "
                     : r.State == ProviderResolutionState.DisabledByUser ? "  ⊘ " : "  ▤ ";
-                var label = r.State == ProviderResolutionState.Active && cap.Mode == ResolutionMode.Ladder ? "  ◀ winning" : $"  ({r.Note})";
+                var label = r.State == ProviderResolutionState.Active && cap.Mode == ResolutionMode.Exclusive ? "  ◀ winning" : $"  ({r.Note})";
                 // Show effective priority, and the declared value when it was overridden.
                 var pri = r.EffectivePriority != r.Priority
                     ? $"pri {r.Priority}→{r.EffectivePriority}" : $"pri {r.EffectivePriority,4}";
