@@ -107,6 +107,7 @@ namespace RenriMex.ModLoader
                 int disabled   = _entries.Count(e => e.Outcome == "disabled");
                 int rejected   = _entries.Count(e => e.Outcome == "rejected");
                 int incompat   = _entries.Count(e => e.Outcome == "incompatible");
+                int excluded   = _entries.Count(e => e.Outcome == "excluded");
 
                 var sb = new StringBuilder();
                 // JSON is assembled by hand so key order and layout stay fixed; every string must
@@ -141,7 +142,7 @@ namespace RenriMex.ModLoader
                 sb.Append("    \"rejected\": ").Append(rejected).Append(",\n");
                 sb.Append("    \"incompatible\": ").Append(incompat).Append(",\n");
                 // Every discovered mod should reach exactly one outcome.
-                sb.Append("    \"accountedFor\": ").Append(loaded + disabled + rejected + incompat == _entries.Count ? "true" : "false").Append(",\n");
+                sb.Append("    \"accountedFor\": ").Append(loaded + disabled + rejected + incompat + excluded == _entries.Count ? "true" : "false").Append(",\n");
                 // Mods the fault breaker disabled after recording faults against them.
                 sb.Append("    \"breakerDisabled\": ").Append(_entries.Count(e => SafeIsDisabled(e.Id) && SafeFaultCount(e.Id) > 0)).Append(",\n");
                 sb.Append("    \"entries\": [");
@@ -155,6 +156,8 @@ namespace RenriMex.ModLoader
                       .Append("\"version\": ").Append(Q(e.Version)).Append(", ")
                       .Append("\"author\": ").Append(Q(e.Author)).Append(", ")
                       .Append("\"outcome\": ").Append(Q(e.Outcome)).Append(", ")
+                      .Append("\"dependencyRule\": ").Append(Q(e.DependencyRule)).Append(", ")
+                      .Append("\"dependencyDetail\": ").Append(Q(e.DependencyDetail)).Append(", ")
                       .Append("\"signature\": ").Append(Q(e.Signature)).Append(", ")
                       .Append("\"signatureReason\": ").Append(Q(e.SignatureReason)).Append(", ")
                       .Append("\"identitySealed\": ").Append(e.IdentitySealed ? "true" : "false").Append(", ")

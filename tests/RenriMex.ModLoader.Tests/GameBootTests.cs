@@ -30,7 +30,8 @@ public class GameBootTests
         Assert.Equal("loaded", TestEnv.DiagEntry(run.Diag, "sample").GetProperty("outcome").GetString());
         Assert.Equal("disabled", TestEnv.DiagEntry(run.Diag, "off").GetProperty("outcome").GetString());
         Assert.Equal("excluded", TestEnv.DiagEntry(run.Diag, "garbled").GetProperty("outcome").GetString());
-        Assert.Contains("EXCLUDED mod 'garbled' [manifest-unreadable]", run.Output);
+        Assert.Equal("manifest-unreadable", TestEnv.DiagEntry(run.Diag, "garbled").GetProperty("dependencyRule").GetString());
+        Assert.Contains("\"accountedFor\": true", run.Diag);
     }
 
     [Fact]
@@ -96,5 +97,36 @@ public class GameBootTests
         Assert.Equal("incompatible", TestEnv.DiagEntry(run.Diag, "starships").GetProperty("outcome").GetString());
         Assert.Contains("StarshipDec", TestEnv.DiagEntry(run.Diag, "starships").GetProperty("signatureReason").GetString());
         Assert.Contains("\"modDecModules\": 1", run.Diag);
+    }
+
+    [Fact]
+    public void Dependencies_OrderTheMods_AndExcludeEachBrokenRule()
+    {
+        string mods = TestEnv.TempDir();
+        void Mod(string id, string rest) =>
+            TestEnv.Mod(mods, id, $"{{\"id\": \"{id}\", {rest}}}", $"<DestinationDec decName=\"{id}Place\" />");
+        Mod("core", "\"version\": \"2.0\", \"loadOrder\": 50");
+        Mod("addon", "\"loadOrder\": 1, \"dependencies\": [{\"id\": \"core\", \"min\": \"1.5\"}]");
+        Mod("early", "\"loadOrder\": 200, \"loadBefore\": [\"core\"]");
+        Mod("orphan", "\"dependencies\": [\"missing.mod\"]");
+        Mod("child", "\"dependencies\": [\"orphan\"]");
+        Mod("picky", "\"dependencies\": [{\"id\": \"core\", \"min\": \"3.0\"}]");
+        Mod("rival", "\"loadOrder\": 60, \"incompatibleWith\": [\"core\"]");
+        Mod("ping", "\"loadAfter\": [\"pong\"]");
+        Mod("pong", "\"loadAfter\": [\"ping\"]");
+        Mod("future", "\"gameVersion\": {\"min\": \"20000\"}");
+        Mod("current", "\"loadOrder\": 300, \"gameVersion\": {\"min\": \"100\", \"max\": \"20000\"}");
+        string manifest = Path.Combine(Game.Dir(true), "appmanifest_2209140.acf");   // the install's Steam build
+        File.WriteAllText(manifest, "\"AppState\"\n{\n\t\"buildid\"\t\t\"12345\"\n}\n");
+        GameRun run;
+        try { run = Game.Run(mods, TestEnv.TempDir(), Array.Empty<string>()); }
+        finally { File.Delete(manifest); }
+
+        string[] order = run.Output.Split('\n').Where(l => l.Contains("Modular dec injection: added module"))
+                                   .Select(l => l.Split('\'')[1]).ToArray();
+        Assert.Equal(new[] { "early", "core", "addon", "current" }, order);
+        foreach (var (id, rule) in new[] { ("orphan", "missing-dependency"), ("child", "cascade"), ("picky", "version-out-of-range"),
+                                           ("rival", "incompatible"), ("ping", "cycle"), ("pong", "cycle"), ("future", "game-version") })
+            Assert.Equal(rule, TestEnv.DiagEntry(run.Diag, id).GetProperty("dependencyRule").GetString());
     }
 }

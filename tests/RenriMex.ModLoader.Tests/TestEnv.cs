@@ -98,10 +98,19 @@ internal static class Game
     public static string Dir(bool modular) => Path.Combine(TestEnv.RepoRoot, "stubs", "AscentOfAshes",
         modular ? "bin" : "bin-flat", TestEnv.Configuration, "net10.0");
 
+    /// <summary>Clears what earlier runs left beside the loader and in res://Mods.</summary>
+    public static void Reset(bool modular = true)
+    {
+        string dir = Dir(modular);
+        foreach (string f in Directory.GetFiles(dir, "ashloader.*")) File.Delete(f);
+        string resMods = Path.Combine(dir, "..", "Mods");
+        if (Directory.Exists(resMods)) Directory.Delete(resMods, true);
+    }
+
     /// <summary>
     /// Starts the game with ASHLOADER_MODS=<paramref name="mods"/> and plays <paramref name="args"/>.
     /// Unsigned mods are allowed (ASHLOADER_ALLOW_UNSIGNED=1) unless <paramref name="env"/> unsets it.
-    /// A fresh run first clears what earlier runs left beside the loader and in res://Mods.
+    /// A fresh run first <see cref="Reset"/>s.
     /// </summary>
     public static GameRun Run(string mods, string userData, string[] args, bool modular = true, bool fresh = true,
                               params (string Name, string? Value)[] env)
@@ -109,12 +118,7 @@ internal static class Game
         string dir = Dir(modular);
         string dll = Path.Combine(dir, "Ascent of Ashes.dll");
         if (!File.Exists(dll)) throw new FileNotFoundException("build the game stand-in first (see README)", dll);
-        if (fresh)
-        {
-            foreach (string f in Directory.GetFiles(dir, "ashloader.*")) File.Delete(f);
-            string resMods = Path.Combine(dir, "..", "Mods");
-            if (Directory.Exists(resMods)) Directory.Delete(resMods, true);
-        }
+        if (fresh) Reset(modular);
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
         psi.ArgumentList.Add(dll);
         foreach (string a in args) psi.ArgumentList.Add(a);

@@ -1,0 +1,102 @@
+using Xunit;
+
+namespace RenriMex.ModLoader.Tests;
+
+/// <summary>The signing gate, the non-modular Dec takeover, save repair and the asset bridge, in the game stand-in.</summary>
+public class GameStandInTests
+{
+    private static string OneMod(string folder = "plain", string? decs = null) =>
+        Path.GetDirectoryName(TestEnv.Mod(TestEnv.TempDir(), folder, $"{{\"id\": \"{folder}\"}}", decs))!;
+
+    [Fact]
+    public void SigningGate_RejectsUnsignedModsUnlessTheSessionOptsIn()
+    {
+        string mods = OneMod();
+        File.WriteAllText(Path.Combine(TestEnv.Mod(mods, "sealed", "{\"id\": \"sealed\"}"), "signature.json"), "{}");
+
+        GameRun refused = Game.Run(mods, TestEnv.TempDir(), Array.Empty<string>(), env: ("ASHLOADER_ALLOW_UNSIGNED", null));
+        GameRun allowed = Game.Run(mods, TestEnv.TempDir(), Array.Empty<string>());
+
+        Assert.Equal("rejected", TestEnv.DiagEntry(refused.Diag, "plain").GetProperty("outcome").GetString());
+        Assert.Equal("unsigned: no signature.json", TestEnv.DiagEntry(refused.Diag, "plain").GetProperty("signatureReason").GetString());
+        Assert.Contains("no RenriMex review key", TestEnv.DiagEntry(refused.Diag, "sealed").GetProperty("signatureReason").GetString());
+        Assert.Equal("loaded", TestEnv.DiagEntry(allowed.Diag, "plain").GetProperty("outcome").GetString());
+        Assert.Equal("unsigned-allowed", TestEnv.DiagEntry(allowed.Diag, "plain").GetProperty("signature").GetString());
+    }
+
+    [Fact]
+    public void PlayerOptIn_MarksTheScreen_WithTheBadgeOrTheTitle_OrFailsClosed()
+    {
+        string mods = OneMod();
+        GameRun Run(string? tier)
+        {
+            Game.Reset();
+            File.WriteAllText(Path.Combine(Game.Dir(true), "ashloader.allowunsigned.txt"), "true\n");
+            return Game.Run(mods, TestEnv.TempDir(), new[] { "tick", "1" }, fresh: false,
+                            env: new[] { ("ASHLOADER_ALLOW_UNSIGNED", (string?)null), ("ASHLOADER_TRUST_FORCE_TIER", tier) });
+        }
+
+        GameRun badge = Run(null), title = Run("2"), closed = Run("3");
+
+        Assert.Contains("UNSIGNED mod 'plain' allowed (player opt-in", badge.Output);
+        Assert.Contains("CanvasLayer RenriMexTrustIndicator", badge.Output);
+        Assert.Contains("\"  ⚠  1 unverified mod  \"", badge.Output);
+        Assert.Contains("window: Ascent of Ashes  —  UNVERIFIED MODS", title.Output);
+        Assert.Equal("rejected", TestEnv.DiagEntry(closed.Diag, "plain").GetProperty("outcome").GetString());
+        Assert.Equal("loaded", TestEnv.DiagEntry(badge.Diag, "plain").GetProperty("outcome").GetString());
+    }
+
+    [Fact]
+    public void NonModularDec_ValidatesEachModByDryRun_AndReusesTheCachedVerdict()
+    {
+        string mods = OneMod("good", "<DestinationDec decName=\"MoonGate\"><Label>Moon Gate</Label></DestinationDec>");
+        TestEnv.Mod(mods, "bad", "{\"id\": \"bad\"}", "<DestinationDec decName=\"Mire\"><Colour>red</Colour></DestinationDec>");
+        string[] play = { "discover", "MoonGate", "discover", "AshenWaste", "discover", "Mire" };
+
+        GameRun first = Game.Run(mods, TestEnv.TempDir(), play, modular: false);
+        GameRun second = Game.Run(mods, TestEnv.TempDir(), play, modular: false);
+
+        Assert.Contains("Patched Dec.Parser.Finish", first.Output);
+        Assert.Contains("[mod:good] Decs passed validation.", first.Output);
+        Assert.Contains("[mod:bad] DISABLED (failed def validation)", first.Output);
+        Assert.DoesNotContain("called a SECOND time", first.Output);
+        Assert.Contains("Validation cache HIT", second.Output);
+        Assert.DoesNotContain("passed validation", second.Output);
+        foreach (GameRun run in new[] { first, second })
+        {
+            Assert.Contains("[game] discovered Moon Gate", run.Output);
+            Assert.Contains("[game] discovered Ashen Waste", run.Output);
+            Assert.Contains("no DestinationDec named 'Mire'", run.Output);
+        }
+    }
+
+    [Fact]
+    public void SaveRepair_GivesAPawnWhoseHairstyleModIsGoneAStyleOfItsGender()
+    {
+        string mods = OneMod("stylish", "<HairStyleDec decName=\"Mohawk\"><Gender>Male</Gender></HairStyleDec>");
+        string user = TestEnv.TempDir();
+        Game.Run(mods, user, new[] { "hair", "Mohawk", "save", "Colony1" });
+        Directory.Delete(Path.Combine(mods, "stylish"), true);
+
+        GameRun run = Game.Run(mods, user, new[] { "load", "Colony1" });
+
+        Assert.Contains("gave it 'Buzz'", run.Output);
+        Assert.Contains("[game] pawn drawn: Male, hair Buzz", run.Output);
+        Assert.DoesNotContain("failed", run.Output);
+    }
+
+    [Fact]
+    public void AssetBridge_MountsEachModsPacks_AndLogsTheOnesGodotRefuses()
+    {
+        string mods = OneMod("assets");
+        string assets = Path.Combine(mods, "assets", "Assets");
+        Directory.CreateDirectory(assets);
+        File.WriteAllBytes(Path.Combine(assets, "good.pck"), "GDPC\0\0\0\0"u8.ToArray());
+        File.WriteAllText(Path.Combine(assets, "bad.pck"), "not a pack");
+
+        GameRun run = Game.Run(mods, TestEnv.TempDir(), Array.Empty<string>());
+
+        Assert.Contains("[mod:assets] asset pack mounted: good.pck", run.Output);
+        Assert.Contains("[mod:assets] asset pack REFUSED by Godot: bad.pck", run.Output);
+    }
+}
