@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Xunit;
 
 namespace RenriMex.ModLoader.Tests;
@@ -25,9 +26,11 @@ public class GameStandInTests
     }
 
     [Fact]
-    public void PlayerOptIn_MarksTheScreen_WithTheBadgeOrTheTitle_OrFailsClosed()
+    public void PlayerOptIn_LogsTheHashes_AndMarksTheScreen_WithTheBadgeOrTheTitle_OrFailsClosed()
     {
-        string mods = OneMod();
+        string mods = OneMod("plain", "<DestinationDec decName=\"Shrine\" />");
+        string hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(
+            File.ReadAllBytes(Path.Combine(mods, "plain", "Decs", "Defs.xml"))));
         GameRun Run(string? tier)
         {
             Game.Reset();
@@ -39,6 +42,7 @@ public class GameStandInTests
         GameRun badge = Run(null), title = Run("2"), closed = Run("3");
 
         Assert.Contains("UNSIGNED mod 'plain' allowed (player opt-in", badge.Output);
+        Assert.Contains("[trust]     " + hash + "  Decs/Defs.xml", badge.Output);
         Assert.Contains("CanvasLayer RenriMexTrustIndicator", badge.Output);
         Assert.Contains("\"  ⚠  1 unverified mod  \"", badge.Output);
         Assert.Contains("window: Ascent of Ashes  —  UNVERIFIED MODS", title.Output);
@@ -60,6 +64,7 @@ public class GameStandInTests
         Assert.Contains("[mod:good] Decs passed validation.", first.Output);
         Assert.Contains("[mod:bad] DISABLED (failed def validation)", first.Output);
         Assert.DoesNotContain("called a SECOND time", first.Output);
+        Assert.Contains("DecCacheGuard: protecting 2 game-side dec cache(s)", first.Output);
         Assert.Contains("Validation cache HIT", second.Output);
         Assert.DoesNotContain("passed validation", second.Output);
         foreach (GameRun run in new[] { first, second })
@@ -98,5 +103,30 @@ public class GameStandInTests
 
         Assert.Contains("[mod:assets] asset pack mounted: good.pck", run.Output);
         Assert.Contains("[mod:assets] asset pack REFUSED by Godot: bad.pck", run.Output);
+    }
+
+    [Fact]
+    public void ModBench_WithItsFlag_TimesTheGamesLoadModsAndASyntheticCurve()
+    {
+        Game.Reset();
+        File.WriteAllText(Path.Combine(Game.Dir(true), "ashloader.modbench.txt"), "");
+        Game.Run(OneMod(), TestEnv.TempDir(), Array.Empty<string>(), fresh: false);
+
+        using var bench = JsonDocument.Parse(File.ReadAllText(Path.Combine(Game.Dir(true), "ashloader.modbench.json")));
+        Assert.True(bench.RootElement.GetProperty("inSituLoadModsMs").GetDouble() >= 0);
+        Assert.Equal(new[] { 1, 10, 50, 100, 500 },
+                     bench.RootElement.GetProperty("curve").EnumerateArray().Select(r => r.GetProperty("mods").GetInt32()));
+        Assert.All(bench.RootElement.GetProperty("curve").EnumerateArray(),
+                   r => Assert.True(r.GetProperty("aboutParseMs").GetDouble() >= 0 && r.GetProperty("listReadMs").GetDouble() >= 0));
+    }
+
+    [Fact]
+    public void BrokerDump_LogsTheResolutionReportOnItsTicks()
+    {
+        GameRun run = Game.Run(OneMod(), TestEnv.TempDir(), new[] { "tick", "600" }, env: ("ASHLOADER_BROKER_DUMP", "1"));
+
+        Assert.Contains("===== BROKER PLAYTEST DUMP 1/3 =====", run.Output);
+        Assert.DoesNotContain("DUMP 2/3", run.Output);
+        Assert.Contains("=== RenriMex World-State Broker — Resolution ===", run.Output);
     }
 }
