@@ -25,6 +25,7 @@ internal static class AppearanceRepair
             Type? pool = GameTypes.Resolve("Ascent.Entities.HairStyleDec", "Ascent.Things.HairStyleDec");
             Type? human = GameTypes.Resolve("Ascent.Entities.Human", "Ascent.Things.Human");
             _hairStyle = GameTypes.Reader(_appearanceType, "HairStyle");
+            // Non-short-circuit, so a miss of either colour is recorded for the compat report.
             bool colours = GameTypes.Reader(_appearanceType, "HairColor") != null & GameTypes.Reader(_appearanceType, "SkinColor") != null;
             _maleStyles = GameTypes.Reader(pool, "AllMaleStyles");
             _femaleStyles = GameTypes.Reader(pool, "AllFemaleStyles");
