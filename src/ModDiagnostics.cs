@@ -27,7 +27,7 @@ namespace RenriMex.ModLoader
             public string? Version;
             public string? Author;
             public string? Dir;
-            public string Outcome = "unknown";      // loaded | disabled | rejected | incompatible | unknown
+            public string Outcome = "unknown";      // loaded | disabled | rejected | incompatible | excluded | unknown
             public string? DependencyRule;          // exclusion rule, when the node was excluded
             public string? DependencyDetail;
             public string Signature = "unknown";
