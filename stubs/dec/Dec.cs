@@ -151,6 +151,7 @@ internal static class DecLoader
 
     private static Type? ResolveType(string name)
     {
+        if (string.IsNullOrWhiteSpace(name)) return null;   // a blank class="" is an unknown dec class
         foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
         {
             Type? t = asm.GetType(name, false)
