@@ -62,7 +62,13 @@ public static class DecPatch
             int disabled = ModLoaderCore.Mods.Count - good.Count;
             foreach (var m in ModLoaderCore.Mods)
                 if (m.DecsDir is not null && !good.Contains(m))
+                {
                     ModFault.Disable(m.Id, "failed def validation");
+                    var e = ModDiagnostics.Record(m.Id);
+                    e.Outcome = "excluded";
+                    e.DependencyRule = "decs-failed-validation";
+                    e.DependencyDetail = "its Decs failed validation by dry run";
+                }
 
             // On a cache hit nothing has been loaded yet: load the cached good set now.
             if (!wasLive)

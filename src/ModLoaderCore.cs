@@ -80,6 +80,10 @@ namespace RenriMex.ModLoader
 
             // Summarise what the loaded mods are able to do.
             ModCapabilityRegistry.LogSummary(WorldStateBroker.Instance!);
+            // The contract surface for tooling, beside the loader like the other reports; best-effort.
+            try { File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(ModLoaderCore).Assembly.Location)!, BrokerCatalog.ContractsFileName),
+                                    BrokerCatalog.ExportContractsJson(WorldStateBroker.Instance)); }
+            catch (Exception ex) { AshLog.Error("Writing " + BrokerCatalog.ContractsFileName + " failed (non-fatal)", ex); }
 
             // Patch after mods exist so the patches can rely on the discovered mod set.
             _harmony = new Harmony("dev.renrimex.modloader");

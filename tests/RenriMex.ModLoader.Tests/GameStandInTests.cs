@@ -63,6 +63,8 @@ public class GameStandInTests
         Assert.Contains("Patched Dec.Parser.Finish", first.Output);
         Assert.Contains("[mod:good] Decs passed validation.", first.Output);
         Assert.Contains("[mod:bad] DISABLED (failed def validation)", first.Output);
+        Assert.Equal("excluded", TestEnv.DiagEntry(first.Diag, "bad").GetProperty("outcome").GetString());
+        Assert.Equal("decs-failed-validation", TestEnv.DiagEntry(second.Diag, "bad").GetProperty("dependencyRule").GetString());
         Assert.DoesNotContain("called a SECOND time", first.Output);
         Assert.Contains("DecCacheGuard: protecting 2 game-side dec cache(s)", first.Output);
         Assert.Contains("Validation cache HIT", second.Output);
@@ -121,12 +123,15 @@ public class GameStandInTests
     }
 
     [Fact]
-    public void BrokerDump_LogsTheResolutionReportOnItsTicks()
+    public void BrokerReports_TheDumpLogsOnItsTicks_AndTheBootWritesTheContracts()
     {
         GameRun run = Game.Run(OneMod(), TestEnv.TempDir(), new[] { "tick", "600" }, env: ("ASHLOADER_BROKER_DUMP", "1"));
 
         Assert.Contains("===== BROKER PLAYTEST DUMP 1/3 =====", run.Output);
         Assert.DoesNotContain("DUMP 2/3", run.Output);
         Assert.Contains("=== RenriMex World-State Broker — Resolution ===", run.Output);
+        using var contracts = JsonDocument.Parse(File.ReadAllText(Path.Combine(Game.Dir(true), BrokerCatalog.ContractsFileName)));
+        Assert.Equal(new[] { "ColonyNetWorth", "FactionStanding", "LocusState", "PrisonerRoster", "RegionThreat", "WorldLocations" },
+                     contracts.RootElement.GetProperty("capabilities").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
     }
 }

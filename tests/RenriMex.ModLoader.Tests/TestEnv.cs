@@ -102,7 +102,7 @@ internal static class Game
     public static void Reset(bool modular = true)
     {
         string dir = Dir(modular);
-        foreach (string f in Directory.GetFiles(dir, "ashloader.*")) File.Delete(f);
+        foreach (string f in Directory.GetFiles(dir, "ashloader.*").Append(Path.Combine(dir, BrokerCatalog.ContractsFileName))) File.Delete(f);
         string resMods = Path.Combine(dir, "..", "Mods");
         if (Directory.Exists(resMods)) Directory.Delete(resMods, true);
     }
