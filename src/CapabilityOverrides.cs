@@ -198,6 +198,8 @@ namespace RenriMex.ModLoader
             {
                 // Here true means nothing failed, not that a file was written.
                 if (_path == null) return true; // nothing loaded yet — nothing to persist
+                // Without the write-lock another instance owns the file: keep the change in memory only.
+                if (!OverridesLock.Held) { AshLog.Warn($"[broker] {FileName} not saved — this session is READ-ONLY (no write-lock); the change applies to THIS SESSION ONLY."); return false; }
                 path = _path;
                 // Serialized under the lock, so the written JSON is one consistent state of the
                 // document.

@@ -142,10 +142,19 @@ namespace RenriMex.ModLoader
     {
         // Reports GameTypes.Unresolved and the resolved entity-layer generation, in the log
         // and in a JSON file next to the loader.
-        public static void Report()
+        public static void Report() => Report(GameBindings.All);
+
+        internal static void Report(IEnumerable<GameBindings.Binding> bindings)
         {
             try
             {
+                // Every game-owned binding is probed first, so a renamed type or member shows
+                // below; dec and Godot bindings stay out (an older dec lacks ParserModular on purpose).
+                foreach (var b in bindings.Where(b => b.Owner == GameBindings.OwnerGame))
+                {
+                    var type = GameTypes.Resolve(b.TypeCandidates);
+                    if (type != null) foreach (var m in b.Members) GameTypes.Member(type, m);
+                }
                 var unresolved = GameTypes.Unresolved;
                 string gen = GameTypes.Generation;
 
@@ -522,6 +531,14 @@ namespace RenriMex.ModLoader
             if (p != null && p.CanRead) return obj => p.GetValue(obj);
             Record(new[] { owner.FullName + "." + name });
             return null;
+        }
+
+        // Records a member that is no field, property or method of the type, in Reader's form.
+        public static void Member(Type owner, string name)
+        {
+            if (owner.GetMember(name, MemberTypes.Field | MemberTypes.Property | MemberTypes.Method,
+                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Length == 0)
+                Record(new[] { owner.FullName + "." + name });
         }
 
         private static void Probe(System.Reflection.Assembly asm)

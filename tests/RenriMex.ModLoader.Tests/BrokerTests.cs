@@ -17,7 +17,7 @@ public class BrokerTests
     internal static WorldStateBroker Fresh(string? modsRoot = null)
     {
         TestEnv.ResetLoader();
-        if (modsRoot != null) CapabilityOverrides.Load(modsRoot);
+        if (modsRoot != null) { OverridesLock.Acquire(modsRoot); CapabilityOverrides.Load(modsRoot); }   // as the boot does
         BrokerCatalog.Install();
         return WorldStateBroker.Instance;
     }

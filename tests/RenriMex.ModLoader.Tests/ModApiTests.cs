@@ -100,14 +100,22 @@ public class ModApiTests
     }
 
     [Fact]
-    public void CompatReport_ListsABindingTheBuildLacks()
+    public void CompatReport_ListsEachGameBindingTheBuildLacks_ButNotTheDecs()
     {
+        System.Reflection.Assembly.LoadFrom(Path.Combine(Game.Dir(true), "Ascent of Ashes.dll"));   // the running game
         Assert.Null(GameTypes.Resolve("Ascent.Gone.Widget"));
-        GameCompat.Report();
+        GameCompat.Report(new[]
+        {
+            new GameBindings.Binding("renamed member", GameBindings.OwnerGame, new[] { "Ascent.UI.MouseMode" }, "Update", "Tick"),
+            new GameBindings.Binding("an older dec", GameBindings.OwnerDec, new[] { "Dec.ParserModularGone" }, "CreateModule"),
+        });
 
         string report = File.ReadAllText(Path.Combine(TestEnv.LoaderDir, "ashloader.compat.json"));
         Assert.Contains("\"compatible\": false", report);
         Assert.Contains("\"Ascent.Gone.Widget\"", report);
+        Assert.Contains("\"Ascent.UI.MouseMode.Tick\"", report);
+        Assert.DoesNotContain("MouseMode.Update", report);
+        Assert.DoesNotContain("ParserModularGone", report);
     }
 
     [Fact]
@@ -145,16 +153,20 @@ public class ModApiTests
     }
 
     [Fact]
-    public void OverridesLock_ASecondHolderIsRefusedWithinItsBudget()
+    public void OverridesLock_ASecondHolderIsRefusedWithinItsBudget_AndThenSavesNothing()
     {
-        string root = TestEnv.TempDir();
+        string root = TestEnv.TempDir(), file = Path.Combine(root, CapabilityOverrides.FileName);
+        File.WriteAllText(file, "{ \"capabilities\": {} }");
         using var otherGame = new FileStream(Path.Combine(root, "ashloader.overrides.lock"), FileMode.OpenOrCreate,
                                              FileAccess.ReadWrite, FileShare.None);
         var clock = Stopwatch.StartNew();
-        OverridesLock.Acquire(root);
+        BrokerTests.Fresh(root);
 
         Assert.False(OverridesLock.Held);
         Assert.InRange(clock.ElapsedMilliseconds, 2900, 6000);
+        Assert.False(CapabilityOverrides.SetPriority(Capabilities.ColonyNetWorth, "low", 99));
+        Assert.True(CapabilityOverrides.TryGet(Capabilities.ColonyNetWorth, "low", out _, out _));   // this session only
+        Assert.Equal("{ \"capabilities\": {} }", File.ReadAllText(file));
         otherGame.Dispose();
         OverridesLock.Acquire(root);
         Assert.True(OverridesLock.Held);
