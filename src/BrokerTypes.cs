@@ -7,6 +7,8 @@ public enum ResolutionMode
     Exclusive,
     /// <summary>Every valid provider contributes; the definition's Compose combines them over the default.</summary>
     Aggregate,
+    /// <summary>Resolved as Exclusive, for a payload read as one number through the scalar selector.</summary>
+    Scalar,
 }
 
 /// <summary>Where one provider stands in a capability's resolution chain.</summary>

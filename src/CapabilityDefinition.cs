@@ -211,7 +211,7 @@ namespace RenriMex.ModLoader
             _default = defaultProvider
                        ?? throw new ArgumentNullException(nameof(defaultProvider),
                            "Every capability MUST have a default — it is the standalone floor.");
-            // Only Aggregate is checked here, because Exclusive never calls Compose.
+            // Only Aggregate is checked here, because no other mode calls Compose.
             if (mode == ResolutionMode.Aggregate && compose == null)
                 throw new ArgumentNullException(nameof(compose),
                     "Aggregate capabilities require a Compose function.");
@@ -386,7 +386,7 @@ namespace RenriMex.ModLoader
 
         /// <summary>
         /// Re-resolves and returns a boxed T. Dispatches by <see cref="ResolutionMode"/>:
-        /// Exclusive picks a winner, every other mode is composed.
+        /// Aggregate is composed, every other mode picks a winner.
         /// </summary>
         /// <param name="broker">
         /// Owning broker (for attribution by callers); intentionally NOT consulted —
@@ -395,10 +395,10 @@ namespace RenriMex.ModLoader
         internal override object ResolveBoxed(WorldStateBroker broker, IWorldStateContext ctx,
             out string winnerId, out bool answeredByProvider)
         {
-            // Only Exclusive picks a single winner. Every other mode is passed to Compose.
-            return Mode == ResolutionMode.Exclusive
-                ? ResolveExclusive(ctx, out winnerId, out answeredByProvider)
-                : ResolveAggregate(ctx, out winnerId, out answeredByProvider);
+            // Only Aggregate is passed to Compose. Every other mode picks a single winner.
+            return Mode == ResolutionMode.Aggregate
+                ? ResolveAggregate(ctx, out winnerId, out answeredByProvider)
+                : ResolveExclusive(ctx, out winnerId, out answeredByProvider);
         }
 
         /// <summary>Exclusive: highest-priority valid provider wins; the loader default is the floor.</summary>

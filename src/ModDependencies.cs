@@ -118,37 +118,62 @@ namespace RenriMex.ModLoader
             // mod, so the loop ends after at most N extra passes.
             do
             {
-                changed = false;
+                do
+                {
+                    changed = false;
+                    foreach (var m in considered.ToList())
+                    {
+                        foreach (var dep in Safe(m.Requires))
+                        {
+                            // Optional dependencies are skipped here and handled after the fixpoint,
+                            // when the surviving set is final.
+                            if (string.IsNullOrWhiteSpace(dep?.Id) || dep.Optional) continue;
+                            var provider = considered.FirstOrDefault(x => Same(x.Id, dep.Id));
+                            if (provider == null)
+                            {
+                                // A dependency already excluded for any rule (duplicate, game-version,
+                                // incompatible, earlier cascade) is reported as a cascade rather than
+                                // as missing.
+                                var cascaded = result.IsExcluded(dep.Id);
+                                Exclude(result, m.Id, cascaded ? "cascade" : "missing-dependency",
+                                    $"requires '{dep.Id}'{RangeSuffix(dep)}" +
+                                    (cascaded ? ", which was itself excluded" : ", which is not installed or is disabled") +
+                                    (string.IsNullOrWhiteSpace(dep.Reason) ? "" : " — " + dep.Reason));
+                                considered.Remove(m);
+                                changed = true;
+                                // Stops at the first broken dependency so a mod gets a single
+                                // requirement-related exclusion per pass.
+                                break;
+                            }
+                            // A provider with no version fails any constrained range, since InRange
+                            // rejects a blank version when min or max is set.
+                            if (!InRange(provider.Version, dep.Min, dep.Max))
+                            {
+                                Exclude(result, m.Id, "version-out-of-range",
+                                    $"requires '{dep.Id}' {Range(dep.Min, dep.Max)} but version {provider.Version ?? "(none)"} is installed");
+                                considered.Remove(m);
+                                changed = true;
+                                break;
+                            }
+                        }
+                    }
+                } while (changed);
+
+                // ---- 4b. Optional dependencies: gated only WHEN PRESENT ----------------------------
+                // An optional dep that is absent is fine; one present at the wrong version excludes the mod.
                 foreach (var m in considered.ToList())
                 {
+                    // Removing a mod here repeats both passes, so mods that required it are
+                    // re-checked.
                     foreach (var dep in Safe(m.Requires))
                     {
-                        // Optional dependencies are skipped here and handled after the fixpoint,
-                        // when the surviving set is final.
-                        if (string.IsNullOrWhiteSpace(dep?.Id) || dep.Optional) continue;
+                        if (dep == null || !dep.Optional || string.IsNullOrWhiteSpace(dep.Id)) continue;
                         var provider = considered.FirstOrDefault(x => Same(x.Id, dep.Id));
-                        if (provider == null)
-                        {
-                            // A dependency already excluded for any rule (duplicate, game-version,
-                            // incompatible, earlier cascade) is reported as a cascade rather than
-                            // as missing.
-                            var cascaded = result.IsExcluded(dep.Id);
-                            Exclude(result, m.Id, cascaded ? "cascade" : "missing-dependency",
-                                $"requires '{dep.Id}'{RangeSuffix(dep)}" +
-                                (cascaded ? ", which was itself excluded" : ", which is not installed or is disabled") +
-                                (string.IsNullOrWhiteSpace(dep.Reason) ? "" : " — " + dep.Reason));
-                            considered.Remove(m);
-                            changed = true;
-                            // Stops at the first broken dependency so a mod gets a single
-                            // requirement-related exclusion per pass.
-                            break;
-                        }
-                        // A provider with no version fails any constrained range, since InRange
-                        // rejects a blank version when min or max is set.
-                        if (!InRange(provider.Version, dep.Min, dep.Max))
+                        if (provider != null && !InRange(provider.Version, dep.Min, dep.Max))
                         {
                             Exclude(result, m.Id, "version-out-of-range",
-                                $"requires '{dep.Id}' {Range(dep.Min, dep.Max)} but version {provider.Version ?? "(none)"} is installed");
+                                $"optionally requires '{dep.Id}' {Range(dep.Min, dep.Max)} but incompatible version " +
+                                $"{provider.Version ?? "(none)"} is installed");
                             considered.Remove(m);
                             changed = true;
                             break;
@@ -156,27 +181,6 @@ namespace RenriMex.ModLoader
                     }
                 }
             } while (changed);
-
-            // ---- 4b. Optional dependencies: gated only WHEN PRESENT ----------------------------
-            // An optional dep that is absent is fine; one present at the wrong version excludes the mod.
-            foreach (var m in considered.ToList())
-            {
-                // This pass runs once, not to a fixpoint: removing a mod here does not re-check
-                // mods that required it.
-                foreach (var dep in Safe(m.Requires))
-                {
-                    if (dep == null || !dep.Optional || string.IsNullOrWhiteSpace(dep.Id)) continue;
-                    var provider = considered.FirstOrDefault(x => Same(x.Id, dep.Id));
-                    if (provider != null && !InRange(provider.Version, dep.Min, dep.Max))
-                    {
-                        Exclude(result, m.Id, "version-out-of-range",
-                            $"optionally requires '{dep.Id}' {Range(dep.Min, dep.Max)} but incompatible version " +
-                            $"{provider.Version ?? "(none)"} is installed");
-                        considered.Remove(m);
-                        break;
-                    }
-                }
-            }
 
             // ---- 5. Order the survivors ----------------------------------------------------------
             // Dependencies and loadAfter/loadBefore constrain the order; ties keep (LoadOrder, Id).

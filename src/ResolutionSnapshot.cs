@@ -27,7 +27,7 @@ public sealed class ResolutionSnapshot
             broker.TryGetCapabilityInfo(id, out var mode, out var unit);
             var view = new CapabilityView { Id = id, Mode = mode, Unit = unit };
             var providers = broker.DescribeProviders(id).ToList();
-            if (mode == ResolutionMode.Exclusive)
+            if (mode != ResolutionMode.Aggregate)
             {
                 // Effective priority ranks; link order is a last-resort tiebreak.
                 providers.Sort((a, b) =>
@@ -135,7 +135,7 @@ public sealed class ResolutionSnapshot
                     ? (cap.Mode == ResolutionMode.Aggregate ? "  ✔ " : "  ▣ ")
                     : r.State == ProviderResolutionState.CircuitBroken ? "  ✖ "
                     : r.State == ProviderResolutionState.DisabledByUser ? "  ⊘ " : "  ▤ ";
-                var label = r.State == ProviderResolutionState.Active && cap.Mode == ResolutionMode.Exclusive ? "  ◀ winning" : $"  ({r.Note})";
+                var label = r.State == ProviderResolutionState.Active && cap.Mode != ResolutionMode.Aggregate ? "  ◀ winning" : $"  ({r.Note})";
                 // Show effective priority, and the declared value when it was overridden.
                 var pri = r.EffectivePriority != r.Priority
                     ? $"pri {r.Priority}→{r.EffectivePriority}" : $"pri {r.EffectivePriority,4}";

@@ -39,6 +39,14 @@ public class BrokerTests
         Assert.Equal(new ColonyNetWorth(300, 3), mod.Query<ColonyNetWorth>(Capabilities.ColonyNetWorth));
         Assert.True(broker.TryGetResolution(Capabilities.ColonyNetWorth, out string winner, out bool byProvider));
         Assert.Equal(("mid", true), (winner, byProvider));
+
+        var heat = new CapabilityId("weather", "Heat", 1);   // Scalar: no compose, resolved as Exclusive
+        mod.RegisterCapability(new CapabilityDefinition<string>(heat, ResolutionMode.Scalar, _ => "floor"));
+        Provide("cool", heat, 1, () => "cool");
+        Provide("hot", heat, 5, () => "hot");
+        Assert.Equal("hot", mod.Query<string>(heat));
+        Assert.Equal(new[] { ProviderResolutionState.Active, ProviderResolutionState.Dormant },
+                     ResolutionSnapshot.Capture(broker).Capabilities.Single(c => c.Id.Equals(heat)).Chain.Select(r => r.State));
     }
 
     [Fact]

@@ -116,6 +116,8 @@ public class GameBootTests
         Mod("pong", "\"loadAfter\": [\"ping\"]");
         Mod("future", "\"gameVersion\": {\"min\": \"20000\"}");
         Mod("current", "\"loadOrder\": 300, \"gameVersion\": {\"min\": \"100\", \"max\": \"20000\"}");
+        Mod("lens", "\"dependencies\": [{\"id\": \"core\", \"max\": \"1.0\", \"optional\": true}]");
+        Mod("viewer", "\"dependencies\": [\"lens\"]");
         string manifest = Path.Combine(Game.Dir(true), "appmanifest_2209140.acf");   // the install's Steam build
         File.WriteAllText(manifest, "\"AppState\"\n{\n\t\"buildid\"\t\t\"12345\"\n}\n");
         GameRun run;
@@ -126,7 +128,8 @@ public class GameBootTests
                                    .Select(l => l.Split('\'')[1]).ToArray();
         Assert.Equal(new[] { "early", "core", "addon", "current" }, order);
         foreach (var (id, rule) in new[] { ("orphan", "missing-dependency"), ("child", "cascade"), ("picky", "version-out-of-range"),
-                                           ("rival", "incompatible"), ("ping", "cycle"), ("pong", "cycle"), ("future", "game-version") })
+                                           ("rival", "incompatible"), ("ping", "cycle"), ("pong", "cycle"), ("future", "game-version"),
+                                           ("lens", "version-out-of-range"), ("viewer", "cascade") })
             Assert.Equal(rule, TestEnv.DiagEntry(run.Diag, id).GetProperty("dependencyRule").GetString());
     }
 }
