@@ -190,6 +190,8 @@ namespace RenriMex.ModLoader
         /// the source of truth for this session and the PREVIOUS overrides file intact on disk.
         /// Failure is logged, non-fatal — shipped capability defaults remain the floor.
         /// </summary>
+        // One save at a time, so two callers never share the temp file and the newest snapshot is written last.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static bool Save()
         {
             string path;

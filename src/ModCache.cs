@@ -23,7 +23,12 @@ internal static class ModCache
         {
             Stamp(sb, gameDll);
             if (Directory.Exists(baseDecsDir))
+            {
                 sb.Append("baseDir:").Append(Directory.GetLastWriteTimeUtc(baseDecsDir).Ticks).Append('\n');
+                // The folder's time misses a file edited in place, so each base Dec file is stamped too.
+                foreach (var x in Directory.GetFiles(baseDecsDir, "*.xml", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
+                    Stamp(sb, x);
+            }
             // Mods are sorted by id ignoring case so the same set of mods always yields the same
             // fingerprint whatever order they arrive in.
             foreach (var m in enabledMods.OrderBy(m => m.Id, StringComparer.OrdinalIgnoreCase))

@@ -87,9 +87,8 @@ namespace RenriMex.ModLoader
 
         public static void NoteAssembly(string? modId)
         {
-            // A null id is swallowed by the catch, so a null modId records nothing rather than
-            // failing the caller.
-            try { Record(modId!).Assemblies++; }
+            // A null modId records nothing rather than failing the caller.
+            try { if (modId != null) Record(modId).Assemblies++; }
             catch { }
         }
 
@@ -247,6 +246,8 @@ namespace RenriMex.ModLoader
         private static string Q(string? s) =>
             s == null
                 ? "null"
-                : "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " ") + "\"";
+                : "\"" + System.Text.RegularExpressions.Regex.Replace(
+                      s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " "),
+                      @"[\x00-\x1f]", c => "\\u" + ((int)c.Value[0]).ToString("x4")) + "\"";
     }
 }

@@ -335,9 +335,12 @@ namespace RenriMex.ModLoader
                     Exclude(m, "manifest-unreadable", m.ManifestError + " — refusing to load it as if it declared none.");
 
                 // Only fills missing nodes; a node built by ApplyManifest keeps its parsed
-                // dependency fields.
+                // dependency fields, and takes the id a signed manifest may have changed since.
                 foreach (var m in graded)
+                {
                     m.Node ??= new ModNode { Id = m.Id, Version = m.Version, LoadOrder = m.LoadOrder, Enabled = m.Enabled };
+                    m.Node.Id = m.Id;
+                }
 
                 // The resolver works on nodes, so the loader maps ids back. When two mods
                 // claim one id, the first is kept.

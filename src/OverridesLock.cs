@@ -34,9 +34,8 @@ namespace RenriMex.ModLoader
         {
             if (string.IsNullOrEmpty(modsRoot)) return;
 
-            // The temp sweep and the sync warning run before the wait, whether or not the lock is
-            // obtained.
-            SweepStaleTemps(modsRoot);
+            // The sync warning runs before the wait, whether or not the lock is obtained; the temp
+            // sweep only once it is, so a live writer's temp is never deleted.
             WarnIfSynced(modsRoot);
 
             var path = Path.Combine(modsRoot, LockFileName);
@@ -50,6 +49,7 @@ namespace RenriMex.ModLoader
                     _handle = new FileStream(path, FileMode.OpenOrCreate,
                                              FileAccess.ReadWrite, FileShare.None, 1,
                                              FileOptions.WriteThrough);
+                    SweepStaleTemps(modsRoot);
                     AshLog.Info("[overrides] write-lock acquired (" + LockFileName + ").");
                     return;
                 }
@@ -82,7 +82,7 @@ namespace RenriMex.ModLoader
             _handle = null;
         }
 
-        // Stale temp removed BEFORE lock acquisition, so a crashed writer's
+        // Stale temp removed right after lock acquisition, so a crashed writer's
         // leftover never lingers into a later rename.
         private static void SweepStaleTemps(string modsRoot)
         {
