@@ -63,7 +63,7 @@ public static class Entry
         try
         {
             AshLog.Init();
-            AshLog.Info("Entry.Bootstrap() — injected into GameRoot._Ready(). Approach B live.");
+            AshLog.Info("Entry.Bootstrap() — injected into GameRoot._Ready().");
             LogHarmonyCensus("at bootstrap");
             // The AssemblyLoad handler logs every Harmony assembly loaded after boot, which the
             // census at boot cannot show.

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace RenriMex.ModLoader;
 
 /// <summary>
-/// Slice A.6 — the inspectable state snapshot: per-capability resolution chain/winner/mode/unit,
+/// The inspectable state snapshot: per-capability resolution chain/winner/mode/unit,
 /// per-event publisher/subscriber lists, the relationship layer (works-better-with), reconciliation,
 /// and save status. Built fresh each capture so it always reflects the current session.
 /// </summary>
