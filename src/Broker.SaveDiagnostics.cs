@@ -141,28 +141,28 @@ public static class BrokerSaveDiagnostics
         foreach (var kv in was)
         {
             var capability = kv.Key;
-            var was_ = kv.Value;
-            if (!now.TryGetValue(capability, out var is_))
+            var recorded = kv.Value;
+            if (!now.TryGetValue(capability, out var current))
             {
-                notices.Add($"{capability}: no longer registered (was provided by {Describe(was_)}).");
+                notices.Add($"{capability}: no longer registered (was provided by {Describe(recorded)}).");
             }
-            else if (!string.Equals(was_, is_, StringComparison.OrdinalIgnoreCase))
+            else if (!string.Equals(recorded, current, StringComparison.OrdinalIgnoreCase))
             {
                 // Either side of the change may be the loader default.
-                if (is_ == LoaderProvider)
+                if (current == LoaderProvider)
                 {
-                    notices.Add($"{capability}: was provided by {Describe(was_)}; it is now unavailable, so " +
+                    notices.Add($"{capability}: was provided by {Describe(recorded)}; it is now unavailable, so " +
                                 $"the loader default answers. Derived values may differ.");
                 }
-                else if (was_ == LoaderProvider)
+                else if (recorded == LoaderProvider)
                 {
                     notices.Add($"{capability}: was answered by the loader default; it is now provided by " +
-                                $"{Describe(is_)}. Derived values may differ.");
+                                $"{Describe(current)}. Derived values may differ.");
                 }
                 else
                 {
-                    notices.Add($"{capability}: was provided by {Describe(was_)}; it is now provided by " +
-                                $"{Describe(is_)}. Derived values may differ.");
+                    notices.Add($"{capability}: was provided by {Describe(recorded)}; it is now provided by " +
+                                $"{Describe(current)}. Derived values may differ.");
                 }
             }
         }

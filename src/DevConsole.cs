@@ -62,7 +62,7 @@ public static class DevConsole
         // A null action or empty label is dropped without logging; duplicates are not checked and
         // are kept.
         if (action is null || string.IsNullOrEmpty(label)) return;
-        lock (Gate) Commands_.Add(new DevCommand
+        lock (Gate) _commands.Add(new DevCommand
         {
             ModId = modId, Category = string.IsNullOrEmpty(category) ? modId : category,
             Label = label, Action = action, PlayerSafe = playerSafe,
@@ -70,7 +70,7 @@ public static class DevConsole
         AshLog.Info($"[dev] {(playerSafe ? "player" : "dev")} command registered: {category} / {label} ({modId})");
     }
 
-    public static DevCommand[] Commands { get { lock (Gate) return Commands_.ToArray(); } }
+    public static DevCommand[] Commands { get { lock (Gate) return _commands.ToArray(); } }
 
     /// <summary>
     /// What the menu should actually show THIS session. A dev session shows everything;
@@ -83,7 +83,7 @@ public static class DevConsole
             // Both branches return a copy taken under the lock, so callers can enumerate it while
             // mods keep registering.
             if (Enabled) return Commands;
-            lock (Gate) return Commands_.Where(c => c.PlayerSafe).ToArray();
+            lock (Gate) return _commands.Where(c => c.PlayerSafe).ToArray();
         }
     }
 
@@ -94,6 +94,6 @@ public static class DevConsole
         ModFault.SafeInvoke(cmd.ModId, cmd.Action, "dev-command:" + cmd.Label);
     }
 
-    private static readonly List<DevCommand> Commands_ = new List<DevCommand>();
+    private static readonly List<DevCommand> _commands = new List<DevCommand>();
     private static readonly object Gate = new object();
 }

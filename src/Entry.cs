@@ -40,9 +40,9 @@ public static class Entry
                             "  ALC='" + (AssemblyLoadContext.GetLoadContext(a)?.Name ?? "(unnamed/default)") + "'" +
                             "  mvid=" + a.ManifestModule.ModuleVersionId +
                             "  path=" + SafeLocation(a));
-            int mono = found.Count(a => string.Equals(a.GetName().Name, "0Harmony", StringComparison.OrdinalIgnoreCase));
-            if (mono > 1)
-                AshLog.Warn("★★ " + mono + " SEPARATE COPIES OF 0Harmony ARE LOADED — MonoMod's types exist more "
+            int copies = found.Count(a => string.Equals(a.GetName().Name, "0Harmony", StringComparison.OrdinalIgnoreCase));
+            if (copies > 1)
+                AshLog.Warn("★★ " + copies + " SEPARATE COPIES OF 0Harmony ARE LOADED — MonoMod's types exist more "
                     + "than once, and any Harmony call that builds a DynamicMethod across them fails a constraint "
                     + "check. This is the reported failure in AshTaskGuard and AshPortalGuard. (HarmonySharedState "
                     + "is Harmony's own state assembly and is NOT a second copy — it is listed above but not "

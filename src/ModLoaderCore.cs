@@ -53,7 +53,7 @@ namespace RenriMex.ModLoader
             {
                 // Counted before filtering so the log reports how many were removed: 5 mods with 2
                 // unsigned gives "suspended 2", "3 signed".
-                var rejected = Mods.Count;
+                var before = Mods.Count;
                 foreach (var m in Mods.Where(m => m.Unsigned))
                 {
                     var e = ModDiagnostics.Record(m.Id);
@@ -61,7 +61,7 @@ namespace RenriMex.ModLoader
                     e.SignatureReason = "unsigned, and no trust surface could be shown — suspended";
                 }
                 Mods = Mods.Where(m => !m.Unsigned).ToList();
-                AshLog.Warn($"[trust] suspended {rejected - Mods.Count} unsigned mod(s); {Mods.Count} signed mod(s) continue.");
+                AshLog.Warn($"[trust] suspended {before - Mods.Count} unsigned mod(s); {Mods.Count} signed mod(s) continue.");
             }
 
             // Take the overrides lock before anything reads the overrides file.

@@ -66,13 +66,13 @@ namespace RenriMex.ModLoader
     /// </summary>
     public static class ModSettings
     {
-        private static readonly List<ModSetting> All_ = new List<ModSetting>();
+        private static readonly List<ModSetting> _all = new List<ModSetting>();
         private static readonly object Gate = new object();
         private static string _path;
         private static bool _loaded;
         private static Dictionary<string, string> _stored
             = new Dictionary<string, string>(StringComparer.Ordinal);
-        private static readonly Dictionary<string, string> Names_ = new Dictionary<string, string>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, string> _names = new Dictionary<string, string>(StringComparer.Ordinal);
 
         /// <summary>Point the store at a file BEFORE any mod registers, so a freshly
         /// registered setting is seeded from disk instead of reverting.  Re-pointing
@@ -86,7 +86,7 @@ namespace RenriMex.ModLoader
                 LoadLocked();
                 // _loaded is reset first so LoadLocked reads the new file; entries from the old
                 // file stay in _stored unless the new file overwrites them.
-                foreach (var s in All_) ApplyStoredLocked(s);
+                foreach (var s in _all) ApplyStoredLocked(s);
             }
         }
 
@@ -99,8 +99,8 @@ namespace RenriMex.ModLoader
             {
                 // Replacement matches ModId and Key ordinally and case-sensitively, unlike the
                 // case-insensitive keys in ModSaveData.
-                All_.RemoveAll(x => x.ModId == s.ModId && x.Key == s.Key);
-                All_.Add(s);
+                _all.RemoveAll(x => x.ModId == s.ModId && x.Key == s.Key);
+                _all.Add(s);
                 // LoadLocked runs at most once per path, so this is a cheap no-op after the first
                 // registration.
                 LoadLocked();
@@ -111,33 +111,33 @@ namespace RenriMex.ModLoader
 
         /// <summary>Every registered setting, every mod.  Snapshot — safe to
         /// enumerate while another thread registers.</summary>
-        public static ModSetting[] Settings { get { lock (Gate) return All_.ToArray(); } }
+        public static ModSetting[] Settings { get { lock (Gate) return _all.ToArray(); } }
 
         /// <summary>A friendly display name for a mod.  Unnamed mods fall back to
         /// their id.  Later registrations win.</summary>
         public static void RegisterModName(string modId, string name)
         {
             if (string.IsNullOrEmpty(modId) || string.IsNullOrEmpty(name)) return;
-            lock (Gate) { Names_[modId] = name; }
+            lock (Gate) { _names[modId] = name; }
         }
 
         /// <summary>The registered display name for a mod id, else the id itself.</summary>
         public static string DisplayName(string modId)
         {
             if (string.IsNullOrEmpty(modId)) return "";
-            lock (Gate) { return Names_.TryGetValue(modId, out string n) ? n : modId; }
+            lock (Gate) { return _names.TryGetValue(modId, out string n) ? n : modId; }
         }
 
         /// <summary>Mods that have at least one setting, in registration order.</summary>
         public static string[] ModsWithSettings
         {
-            get { lock (Gate) return All_.Select(s => s.ModId).Distinct(StringComparer.Ordinal).ToArray(); }
+            get { lock (Gate) return _all.Select(s => s.ModId).Distinct(StringComparer.Ordinal).ToArray(); }
         }
 
         /// <summary>The settings belonging to one mod, in registration order.</summary>
         public static ModSetting[] For(string modId)
         {
-            lock (Gate) return All_.Where(s => string.Equals(s.ModId, modId, StringComparison.Ordinal)).ToArray();
+            lock (Gate) return _all.Where(s => string.Equals(s.ModId, modId, StringComparison.Ordinal)).ToArray();
         }
 
         /// <summary>

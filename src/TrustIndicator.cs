@@ -139,14 +139,14 @@ internal static class TrustIndicator
     private static Assembly? Godot =>
         _godot ??= AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "GodotSharp");
 
-    private static Type? T(string name) => Godot?.GetType(name, false);
+    private static Type? GodotType(string name) => Godot?.GetType(name, false);
 
     private static object? ResolveRoot()
     {
         try
         {
-            Type? engineT = T("Godot.Engine");
-            Type? sceneTreeT = T("Godot.SceneTree");
+            Type? engineT = GodotType("Godot.Engine");
+            Type? sceneTreeT = GodotType("Godot.SceneTree");
             if (engineT == null || sceneTreeT == null)
             {
                 AshLog.Warn("[trust] GodotSharp types not found.");
@@ -175,11 +175,11 @@ internal static class TrustIndicator
     {
         try
         {
-            Type? canvasT = T("Godot.CanvasLayer");
-            Type? panelT = T("Godot.PanelContainer");
-            Type? labelT = T("Godot.Label");
-            Type? nodeT = T("Godot.Node");
-            Type? controlT = T("Godot.Control");
+            Type? canvasT = GodotType("Godot.CanvasLayer");
+            Type? panelT = GodotType("Godot.PanelContainer");
+            Type? labelT = GodotType("Godot.Label");
+            Type? nodeT = GodotType("Godot.Node");
+            Type? controlT = GodotType("Godot.Control");
             if (canvasT == null || panelT == null || labelT == null || nodeT == null || controlT == null)
             {
                 return false;
@@ -187,7 +187,7 @@ internal static class TrustIndicator
 
             object canvas = Activator.CreateInstance(canvasT)!;
             canvasT.GetProperty("Layer")?.SetValue(canvas, CanvasLayerNum);
-            nodeT.GetProperty("Name")?.SetValue(canvas, Activator.CreateInstance(T("Godot.StringName")!, new object[] { NodeName }));
+            nodeT.GetProperty("Name")?.SetValue(canvas, Activator.CreateInstance(GodotType("Godot.StringName")!, new object[] { NodeName }));
             // ProcessMode Always keeps the badge node processing even when the game tree is
             // paused.
             TrySetEnum(nodeT, canvas, "ProcessMode", "Godot.Node+ProcessModeEnum", "Always");
@@ -206,8 +206,8 @@ internal static class TrustIndicator
             Invoke(nodeT, "AddChild", panel, label);
             Invoke(nodeT, "AddChild", canvas, panel);
 
-            Type? variantT = T("Godot.Variant");
-            Type? godotObjT = T("Godot.GodotObject");
+            Type? variantT = GodotType("Godot.Variant");
+            Type? godotObjT = GodotType("Godot.GodotObject");
             MethodInfo? createFrom = variantT != null
                 ? variantT.GetMethods(BindingFlags.Static | BindingFlags.Public).FirstOrDefault(m =>
                     m.Name == "CreateFrom" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == godotObjT)
@@ -228,7 +228,7 @@ internal static class TrustIndicator
             // The canvas is added to the root through a deferred "add_child" call rather than
             // directly, so the insertion happens on a later engine step; the Variant array must be
             // typed as Godot.Variant, which is why it is built with Array.CreateInstance.
-            callDeferred.Invoke(root, new object?[] { Activator.CreateInstance(T("Godot.StringName")!, new object[] { "add_child" }), args });
+            callDeferred.Invoke(root, new object?[] { Activator.CreateInstance(GodotType("Godot.StringName")!, new object[] { "add_child" }), args });
 
             _canvas = canvas;
             return true;
@@ -289,9 +289,9 @@ internal static class TrustIndicator
     {
         try
         {
-            Type? styleBoxT = T("Godot.StyleBoxFlat");
-            Type? colorT = T("Godot.Color");
-            Type? stringNameT = T("Godot.StringName");
+            Type? styleBoxT = GodotType("Godot.StyleBoxFlat");
+            Type? colorT = GodotType("Godot.Color");
+            Type? stringNameT = GodotType("Godot.StringName");
             if (styleBoxT == null || colorT == null || stringNameT == null)
             {
                 return;
@@ -338,7 +338,7 @@ internal static class TrustIndicator
 
             MethodInfo? setPreset = controlT.GetMethods(BindingFlags.Instance | BindingFlags.Public)
                 .FirstOrDefault(m => m.Name == "SetAnchorsPreset");
-            Type? presetT = T("Godot.Control+LayoutPreset");
+            Type? presetT = GodotType("Godot.Control+LayoutPreset");
             if (setPreset != null && presetT != null)
             {
                 ParameterInfo[] parameters = setPreset.GetParameters();
@@ -385,7 +385,7 @@ internal static class TrustIndicator
     {
         try
         {
-            PropertyInfo? title = T("Godot.Window")?.GetProperty("Title", BindingFlags.Instance | BindingFlags.Public);
+            PropertyInfo? title = GodotType("Godot.Window")?.GetProperty("Title", BindingFlags.Instance | BindingFlags.Public);
             if (title == null)
             {
                 return false;
@@ -433,7 +433,7 @@ internal static class TrustIndicator
     {
         try
         {
-            Type? enumT = T(enumTypeName);
+            Type? enumT = GodotType(enumTypeName);
             PropertyInfo? property = owner.GetProperty(prop);
             if (enumT != null && property != null)
             {
