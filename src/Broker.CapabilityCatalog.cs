@@ -156,7 +156,7 @@ public static class BrokerCatalog
             _ => new RegionThreat(0f),
             t => t is not null,
             // Contributions are summed arithmetically.
-            parts => new RegionThreat((float)parts.Sum(p => p.Payload?.Level ?? 0f)),
+            parts => new RegionThreat(parts.Sum(p => p.Payload?.Level ?? 0f)),
             null,
             "threat (normalized, additive)", t => t is null ? 0.0 : t.Level,
             0.0, null));

@@ -370,8 +370,7 @@ namespace RenriMex.ModLoader
                 if (ov.HasValue)
                     eff = ov.Value;
 
-                string oid = modId;
-                AshLog.Mod(oid,
+                AshLog.Mod(modId,
                     $"[broker] override on {Id}: priority {typed.Priority}→{eff}, {(enabled ? "enabled" : "DISABLED by user")}.");
             }
 
@@ -479,9 +478,8 @@ namespace RenriMex.ModLoader
                 sawModProvider = true;
             }
 
-            T composed = default;
             // Compose faults are attributed to OwnerId, not to any contributing mod.
-            ModFault.SafeInvoke(OwnerId, ComposeFn, new ComposeArgs(_compose, all), _composeContext, out composed);
+            ModFault.SafeInvoke(OwnerId, ComposeFn, new ComposeArgs(_compose, all), _composeContext, out T composed);
             // "composed" is a fixed id meaning at least one mod contributed.
             winnerId = sawModProvider ? "composed" : "renrimex.loader";
             answeredByProvider = sawModProvider;

@@ -197,7 +197,7 @@ namespace RenriMex.ModLoader
                               "  \"compatible\": " + (unresolved.Count == 0 ? "true" : "false") + ",\n" +
                               "  \"unresolvedCount\": " + unresolved.Count + ",\n" +
                               "  \"unresolved\": [" + (unresolved.Count == 0 ? "" : "\n    " +
-                                  string.Join(",\n    ", System.Linq.Enumerable.Select(unresolved, u => Quote(u)))) +
+                                  string.Join(",\n    ", unresolved.Select(u => Quote(u)))) +
                               (unresolved.Count == 0 ? "" : "\n  ") + "]\n}\n";
                 System.IO.File.WriteAllText(path, body);
             }
