@@ -136,7 +136,7 @@ namespace RenriMex.ModLoader
         /// /ashloader-stats surfaces these as capability-provider faults. Registry-made
         /// definitions stamp the source mod; capabilities declared inside the loader (e.g. the
         /// quest sentence) keep the default loader stamp.</summary>
-        public string OwnerId { get; internal set; } = "renrimex.loader";
+        public string OwnerId { get; internal set; } = ModFault.CoreId;
 
         /// <summary>Cadence for the deferred resolve job scheduled by
         /// <see cref="CapabilityOverrides.SetPriority"/> / <see cref="CapabilityOverrides.SetEnabled"/>,
@@ -443,7 +443,7 @@ namespace RenriMex.ModLoader
 
             // Reached when nothing is registered, every provider is disabled or faulted, or none
             // returned a valid value.
-            winnerId = "renrimex.loader";
+            winnerId = ModFault.CoreId;
             answeredByProvider = false;
             return InvokeDefault(ctx);
         }
@@ -463,7 +463,7 @@ namespace RenriMex.ModLoader
             // ── The loader's default participates as a first-class, neutral contribution ──
             // Every mod then reasons in DELTAS from this exact default: a mod returning
             // Default() + 0 alters nothing, and a mod that never loads contributes nothing at all.
-            all.Add(new Contribution<T>("renrimex.loader", 0, Id.Version, true, InvokeDefault(ctx)));
+            all.Add(new Contribution<T>(ModFault.CoreId, 0, Id.Version, true, InvokeDefault(ctx)));
 
             // answeredByProvider depends only on contributions, not on whether Compose itself
             // succeeded.
@@ -481,7 +481,7 @@ namespace RenriMex.ModLoader
             // Compose faults are attributed to OwnerId, not to any contributing mod.
             ModFault.SafeInvoke(OwnerId, ComposeFn, new ComposeArgs(_compose, all), _composeContext, out T composed);
             // "composed" is a fixed id meaning at least one mod contributed.
-            winnerId = sawModProvider ? "composed" : "renrimex.loader";
+            winnerId = sawModProvider ? "composed" : ModFault.CoreId;
             answeredByProvider = sawModProvider;
             return composed;
         }

@@ -178,7 +178,7 @@ public static class ModCapabilityRegistry
             foreach (var pd in broker.DescribeProviders(cap))
             {
                 // The loader's own providers have no manifest to check against.
-                if (string.Equals(pd.ModId, "renrimex.loader", StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(pd.ModId, ModFault.CoreId, StringComparison.OrdinalIgnoreCase)) continue;
                 // Mods with no capabilities block are not flagged; only mods that declared
                 // something are held to it.
                 if (!ByMod.TryGetValue(pd.ModId, out var man)) continue;

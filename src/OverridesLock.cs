@@ -88,7 +88,7 @@ namespace RenriMex.ModLoader
         {
             try
             {
-                var tmp = Path.Combine(modsRoot, "ashloader.overrides.json.tmp");
+                var tmp = Path.Combine(modsRoot, CapabilityOverrides.FileName + ".tmp");
                 if (File.Exists(tmp)) { try { File.Delete(tmp); } catch { } }
             }
             catch { }

@@ -87,7 +87,7 @@ public sealed class ResolutionSnapshot
                 // nothing is Active, "composed" for Aggregate, and otherwise the top Active
                 // provider in the Exclusive chain.
                 view.Winner = view.DefaultOnly || active == null
-                    ? "renrimex.loader"
+                    ? ModFault.CoreId
                     : mode == ResolutionMode.Aggregate ? "composed" : active.ModId;
                 view.AnsweredByProvider = !view.DefaultOnly;
                 view.Resolved = false;   // provider available, just not queried this run

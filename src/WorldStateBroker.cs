@@ -18,7 +18,7 @@ public sealed class WorldStateBroker
         public object? Value;
         public bool Resolved;
         public bool Stale;
-        public string WinnerId = "renrimex.loader";
+        public string WinnerId = ModFault.CoreId;
         public bool AnsweredByProvider;
     }
 
@@ -55,7 +55,7 @@ public sealed class WorldStateBroker
     private int _autoRefreshTicks;
 
     /// <summary>Registers a capability. An id already registered keeps its first definition.</summary>
-    public bool RegisterCapability<T>(CapabilityDefinition<T> definition, bool loaderOwned = true, string ownerId = "renrimex.loader")
+    public bool RegisterCapability<T>(CapabilityDefinition<T> definition, bool loaderOwned = true, string ownerId = ModFault.CoreId)
     {
         if (definition is null) { AshLog.ModWarn(ownerId, "[broker] RegisterCapability ignored: null definition."); return false; }
         IEqualityComparer<T> comparer = definition.Comparer;
