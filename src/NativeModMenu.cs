@@ -212,7 +212,7 @@ namespace RenriMex.ModLoader
                 }
                 File.WriteAllLines(SeedPath, set.Select(k =>
                     _seededRoots.TryGetValue(k, out var r) && !string.IsNullOrEmpty(r)
-                        ? k + "|" + r
+                        ? k + RootSeparator + r
                         : k));
                 // The in-memory list is replaced only after the file write succeeds, so a failed
                 // write leaves memory matching the old file.
